@@ -224,8 +224,7 @@ namespace drarevan
 			if (clearAfter > 0)
 			{
 				pos = Math.Max(news.cylBpos - 0.9, 0);
-				// The SortedSet yields stacks in ascending position. Adding an equal position
-				// again keeps only one entry.
+				// The SortedSet yields stacks in ascending position.
 				foreach (double item in state.papperB)
 				{
 					double itemPos = item;
@@ -253,7 +252,7 @@ namespace drarevan
 					{
 						news.papperB.Add(pos);
 					}
-					pos = itemPos + 4;
+					pos = pos + 4;
 				}
 			}
 			if (news.papperC > 0)
@@ -279,7 +278,7 @@ namespace drarevan
 			{
 				// This is the height of D's arm tip over E. It is 2.36 at 0 degrees, about zero
 				// near 21.4 degrees (the angle used on collision) and -6 at 90 degrees.
-				pos = 2.36 * Math.Cos(news.cylDpos * 3.14159265358979 / 180.0) - 6 * Math.Sin(news.cylDpos * 3.14159265358979 / 180.0);
+				pos = 2.36 * Math.Cos(news.cylDpos * Math.PI / 180.0) - 6 * Math.Sin(news.cylDpos * Math.PI / 180.0);
 				if (pos < 0) {
 					// The top of E's pile is above the arm tip, so the arm presses E down or
 					// stops.

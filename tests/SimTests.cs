@@ -107,6 +107,37 @@ namespace drarevan.tests
 		}
 
 		[Fact]
+		public void RowsGoThroughEToDelivery()
+		{
+			drarevanSim sim = NewSim();
+			List<string> faults = FeedRow(sim, 1, 1, true);
+			faults.AddRange(FeedRow(sim, 1, 1, true));
+			faults.AddRange(FeedRow(sim, 1, 0, true));
+			faults.AddRange(FeedRow(sim, 1, 1, false));
+			Assert.True(sim.state.cylEb);
+			sim.cylFplus = true;
+			faults.AddRange(RunUntil(sim, s => s.papperG[0] > 0));
+			sim.cylGplus = true;
+			faults.AddRange(RunUntil(sim, s => s.deliverNow));
+			Assert.Equal("4300", sim.state.deliverance);
+			Assert.Empty(faults);
+		}
+
+		[Fact]
+		public void BPushesTwoStacksKeepingThemFourApart()
+		{
+			drarevanSim sim = NewSim();
+			sim.createA = 1;
+			sim.createB = 1;
+			RunUntil(sim, s => s.papperB.Count == 2);
+			sim.cylBplus = true;
+			RunUntil(sim, s => {
+				Assert.Equal(4, s.papperB.Max - s.papperB.Min, 9);
+				return s.cylBf;
+			});
+		}
+
+		[Fact]
 		public void ClearAfterEmptiesTheStagesFromItsIndexOn()
 		{
 			drarevanSim sim = NewSim();
