@@ -197,11 +197,11 @@ namespace drarevan
 				news.posPapperF = Math.Min(state.posPapperF, news.cylFpos);
 				if (news.posPapperF == -17)
 				{
-					for (int j = 0; j < 4; j++)
+					for (int stack = 0; stack < 4; stack++)
 					{
-						for (int k = 0; k < news.papperF[j]; k++)
-							news.papperG[k] = news.papperG[k] + 1;
-						news.papperF[j] = 0;
+						for (int sheet = 0; sheet < news.papperF[stack]; sheet++)
+							news.papperG[sheet] = news.papperG[sheet] + 1;
+						news.papperF[stack] = 0;
 					}
 					// This writes the old state on purpose, so the stack just handed to G starts
 					// at -2 in this same step.
@@ -211,12 +211,12 @@ namespace drarevan
 			if (news.papperG[0] > 0)
 			{
 				news.posPapperG = Math.Min(news.cylGpos, state.posPapperG);
-				for (int l = 0; l < 4; l++)
-					news.deliverance += news.papperG[l];
+				for (int i = 0; i < 4; i++)
+					news.deliverance += news.papperG[i];
 				if (news.posPapperG == -40)
 				{
-					for (int idx = 0; idx < 4; idx++)
-						news.papperG[idx] = 0;
+					for (int i = 0; i < 4; i++)
+						news.papperG[i] = 0;
 					news.deliverNow = true;
 				}
 			}
@@ -225,9 +225,8 @@ namespace drarevan
 			{
 				pos = Math.Max(news.cylBpos - 0.9, 0);
 				// The SortedSet yields stacks in ascending position.
-				foreach (double item in state.papperB)
+				foreach (double itemPos in state.papperB)
 				{
-					double itemPos = item;
 					if (pos < itemPos)
 						pos = itemPos;
 					// With clearAfter 1, a stack reaching 12 is dropped instead of kept.
@@ -284,20 +283,20 @@ namespace drarevan
 					// stops.
 					if (news.cylEpos + news.papperE[0] * 6 - 6 > pos)
 					{
-						bool header = false;
-						if ((cylEplus))
+						bool collided = false;
+						if (cylEplus)
 						{
-							news.felKrockDE = header = true;
+							news.felKrockDE = collided = true;
 							news.cylDpos = Math.Max(21.4, state.cylDpos);
 							news.cylEpos = 6 - news.papperE[0] * 6 + pos;
 						}
 						if (news.cylFpos < 0 || news.papperF[0] > 0)
 						{
-							news.felKrockDF = header = true;
+							news.felKrockDF = collided = true;
 							news.cylDpos = Math.Max(21.4, state.cylDpos);
 							news.cylFpos = state.cylFpos;
 						}
-						if (!header)
+						if (!collided)
 						{
 							if (news.papperE[0] == 4)
 							{
@@ -334,9 +333,8 @@ namespace drarevan
 				// A start of 0 holds the first item at 10 while B's entry is blocked. A start of
 				// -10 lets it reach 0 and drop into B.
 				pos = ((news.cylBpos > 0.9 || news.papperB.Where(x => x < 4).Count() > 0) ? 0 : -10);
-				foreach (double item in state.band1)
+				foreach (double itemPos in state.band1)
 				{
-					double itemPos = item;
 					double newPos = ((itemPos < 10 && prevtr11high) ? itemPos : (itemPos - 3 * dt));
 					// Conveyor items keep at least 10 apart.
 					if (newPos < pos + 10)
@@ -359,9 +357,8 @@ namespace drarevan
 				}
 
 				pos = ((news.cylBpos > 4.9 || news.papperB.Where(x => x > 0 && x < 8).Count() > 0) ? 0 : -10);
-				foreach (double item in state.band2)
+				foreach (double itemPos in state.band2)
 				{
-					double itemPos = item;
 					double newPos = ((itemPos < 10 && prevtr21high) ? itemPos : (itemPos - 3 * dt));
 					if (newPos < pos + 10)
 						newPos = pos + 10;
