@@ -13,7 +13,7 @@ using System.Runtime.CompilerServices;
 
 namespace drarevan {
     /// <summary>
-    /// Interaction logic for drarevan.xaml
+    /// Interaction logic for drarevan3d.xaml
     /// </summary>
     public partial class drarevan3d : ModelVisual3D, INotifyPropertyChanged {
         public bool state_dirty;
