@@ -166,10 +166,11 @@ namespace drarevan.tests
 			List<string> changed = new List<string>();
 			sim.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
 			sim.createA = 1;
-			sim.cylEplus = true;
+			sim.cylFplus = true;
 			sim.simulate(0.05);
 			sim.simulate(0.05);
 			Assert.NotEmpty(sim.state.band1);
+			Assert.NotEmpty(Faults(sim.state));
 			sim.reset();
 			Assert.Equal(new[] { "state", "state", "state" }, changed);
 			Assert.Empty(sim.state.band1);
